@@ -1,0 +1,201 @@
+using System;
+using System.Collections;
+using System.Threading;
+
+namespace ExceedUDP
+{
+	public delegate void OutputDataClassHandler(OutputDataClass output);
+
+	public class Receiver
+	{
+		private ServerClass m_Server;
+		private class MaxScore
+		{
+			public double[] Score;
+			public string[] Protocol;
+			public DateTime m_Time;
+			public string ProtocolType;
+			public bool Fixed;
+			public MaxScore()
+			{
+				Score = new double[3];
+				Protocol = new string[3];
+				m_Time = DateTime.Now.AddMilliseconds(Consts.T_SESSIONCHANGE);
+				Fixed = false;
+			}
+		}
+		public event ExceedErrorHandler OnErrorOccur;
+		public event OutputDataClassHandler OnOutputData;
+		public void ErrorOccur(ETEventArgs ete)
+		{
+			OnErrorOccur(ete);
+		}
+		private Hashtable SessionTable;
+		private System.Threading.Timer m_Timer;
+
+		public bool Started
+		{
+			get
+			{
+				return m_Server.bListenning;
+			}
+		}
+
+		public Receiver(string IP, int Port)
+		{
+			m_Server = new ServerClass(this);
+			m_Server.m_IP = IP;
+			m_Server.m_Port = Port;
+			SessionTable = new Hashtable();
+			m_Timer = new System.Threading.Timer(new System.Threading.TimerCallback(this.TimedMethod),null,500,500);
+		}
+
+		public void StartListen()
+		{
+			m_Server.StartListen();
+		}
+
+		public void StopListen()
+		{
+			m_Server.StopListen();
+		}
+
+		public void Process(Byte[] data,string HostIP)
+		{
+			DataClass UQ = Util.GetDataClass(data);
+			if(UQ == null)
+				return;
+			for(int i = 0; i < UQ.UCTrmtIPList.Length;i ++)
+			{
+				string Key = UQ.UCTrmtIPList[i] + ":" + UQ.UCTPortList[i].ToString();
+				string[] UCTProtocol = UQ.UCTProtocolList[i];
+				double[] UCTWeight = UQ.UCTWightList[i];
+				string PtclType;
+				lock(SessionTable.SyncRoot)
+				{
+					if(SessionTable.Contains(Key))
+					{
+						MaxScore m = (MaxScore)SessionTable[Key];
+						if(m.Fixed == true)
+						{
+							PtclType = m.ProtocolType;
+						}
+						else
+						{
+							double[] MaxScore = ((MaxScore)SessionTable[Key]).Score;
+							string[] ProtocolType = ((MaxScore)SessionTable[Key]).Protocol;
+							double[] TmpMaxScore = new double[6];
+							string[] TmpProtocolType = new string[6];
+							TmpMaxScore[0] = MaxScore[0];
+							TmpMaxScore[1] = MaxScore[1];
+							TmpMaxScore[2] = MaxScore[2];
+							TmpProtocolType[0] = ProtocolType[0];
+							TmpProtocolType[1] = ProtocolType[1];
+							TmpProtocolType[2] = ProtocolType[2];
+							int count = 3;
+							// Count the sum of all protocol bytecounted
+							for(int j = 0; j < 3; j ++)
+							{
+								int m_index = 0;
+								for(;m_index < count;m_index ++)
+								{
+									if(UCTProtocol[j] == TmpProtocolType[m_index])
+									{
+										TmpMaxScore[m_index] += UCTWeight[j];
+										break;
+									}
+								}
+								if(m_index == count)
+								{
+									TmpProtocolType[count] = UCTProtocol[j];
+									TmpMaxScore[count] = UCTWeight[j];
+									count ++;
+								}
+								else
+									TmpMaxScore[m_index] += UCTWeight[j];
+							}
+							// Bubble sort out the maxscore protocol type
+							for(int j = 0; j < 3; j ++)
+							{
+								for(int n = j + 1; n < count; n ++)
+								{
+									if(TmpMaxScore[n] > TmpMaxScore[j])
+									{
+										double a = TmpMaxScore[j];
+										TmpMaxScore[j] = TmpMaxScore[n];
+										TmpMaxScore[n] = a;
+										string b = TmpProtocolType[j];
+										TmpProtocolType[j] = TmpProtocolType[n];
+										TmpProtocolType[n] = b;
+									}
+								}
+							}
+							PtclType = TmpProtocolType[0];
+							((MaxScore)SessionTable[Key]).Protocol = TmpProtocolType;
+							((MaxScore)SessionTable[Key]).Score = TmpMaxScore;
+							if(TmpMaxScore[0] > Consts.SCORELIMITE * m_Server.m_ClientList.Size())
+							{
+								((MaxScore)SessionTable[Key]).ProtocolType = TmpProtocolType[0];
+								((MaxScore)SessionTable[Key]).Fixed = true;
+							}
+						}
+					}
+					else
+					{
+						if(SessionTable.Count > Consts.MAXSESSIONTABLE)
+							continue;
+						MaxScore new_m = new MaxScore();
+						new_m.Score = UCTWeight;
+						new_m.Protocol = UCTProtocol;
+						PtclType = UCTProtocol[0];
+						if(UCTWeight[0] > Consts.SCORELIMITE * m_Server.m_ClientList.Size())
+						{
+							new_m.Fixed = true;
+							new_m.ProtocolType = PtclType;
+						}
+						SessionTable.Add(Key,new_m);
+					}
+				}					
+				int k;
+				for(k = 0;k < UQ.ProtocolName.Length;k ++)
+				{
+					if(UQ.ProtocolName[k] == PtclType)
+						break;
+				}
+				if(k != UQ.ProtocolName.Length)
+					UQ.ProtocolBytes[k] += UQ.UCTProtocolBytes[i];
+			}
+			// attend OutputEvents
+			OutputDataClass Output = new OutputDataClass();
+			Output.FileTypeBytes = UQ.FileTypeBytes;
+			Output.FileTypeName = UQ.FileTypeName;
+			Output.IPConnectTime = UQ.IPConnectTime;
+			Output.Value = UQ.Value;
+			Output.NewIPList = UQ.NewIPList;
+			Output.PortList = UQ.UCTPortList;
+			Output.ProtocolBytes = UQ.ProtocolBytes;
+			Output.ProtocolName = UQ.ProtocolName;
+			Output.HostIP = HostIP;
+			if(OnOutputData != null)
+				OnOutputData(Output);
+		}
+
+		public void TimedMethod(Object o)
+		{
+			//ClearSessionTable.
+			lock(SessionTable.SyncRoot)
+			{
+				if(SessionTable.Count == 0)
+					return;
+				ArrayList aList = new ArrayList();
+				foreach(String str in SessionTable.Keys)
+				{
+					if(((MaxScore)SessionTable[str]).m_Time < DateTime.Now)
+						aList.Add(str);
+				}
+				for(int i = 0;i < aList.Count;i ++)
+					SessionTable.Remove(aList[i] as String);
+			}
+		}
+	}
+}

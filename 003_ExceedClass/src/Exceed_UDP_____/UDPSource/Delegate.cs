@@ -1,0 +1,7 @@
+namespace ExceedUDP
+{
+	public delegate void ExceedErrorHandler  (ETEventArgs ETA);
+
+	public delegate void ActionDisplayHandler (string msg);
+	public delegate void OutputDataClassHandler(OutputDataClass data);
+}
