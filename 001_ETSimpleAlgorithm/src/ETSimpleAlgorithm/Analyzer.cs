@@ -264,6 +264,7 @@ namespace ETReporterClient
         {
             double tmp = double.MinValue;
             byte t = 0;
+            arr = (double[])arr.Clone();
             for (byte j = 0; j < 3; j++)
             {
                 tmp = double.MinValue;
@@ -324,7 +325,7 @@ namespace ETReporterClient
                         //如果最大权值小于0.1,那么计入非自定义协议
                         if (econdf[0] < 0.1)
                         {
-                            prtl[prtl.Length - 1] = s[i].pleft;
+                            prtl[prtl.Length - 1] += s[i].pleft;
                             s[i].pleft = 0;
                         }
                         //否则这个连接需要报告
@@ -336,7 +337,7 @@ namespace ETReporterClient
                     //设置文件类型
                     if (s[i].filetype == 255)
                     {
-                        fltp[fltp.Length - 1] = s[i].fleft;
+                        fltp[fltp.Length - 1] += s[i].fleft;
                         s[i].fleft = 0;
                     }
                 }
@@ -414,7 +415,7 @@ namespace ETReporterClient
             t4.CopyTo(ta);
             t2.CopyTo(td);
             t3.CopyTo(tt);
-            p.AddIPList(ti, ta, td, tt);
+            p.AddIPList(ti, td, tt);
             p.Send();
 
         }

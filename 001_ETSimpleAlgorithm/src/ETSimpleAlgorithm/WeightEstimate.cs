@@ -112,9 +112,9 @@ namespace ETReporterClient
                 try
                 {
                     //文件不存在
-                    if (!File.Exists("Protocol\\" + m_ProtocolType[i] + ".protocol"))
+                    if (!File.Exists("Protocol/" + m_ProtocolType[i] + ".protocol"))
                         continue;
-                    StreamReader fr = new StreamReader("Protocol\\" + m_ProtocolType[i] + ".protocol");
+                    StreamReader fr = new StreamReader("Protocol/" + m_ProtocolType[i] + ".protocol");
 
                     string s = null;
                     string[] ss;
@@ -143,7 +143,7 @@ namespace ETReporterClient
                     }
                     fr.Close();
                     //读取预测命令格式
-                    fr = new StreamReader("ProSim\\" + m_ProtocolType[i] + ".Sim");
+                    fr = new StreamReader("ProSim/" + m_ProtocolType[i] + ".Sim");
                     while ((s = fr.ReadLine()) != null)
                     {
                         ss = s.Split(' ');

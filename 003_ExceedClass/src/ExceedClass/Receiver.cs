@@ -111,8 +111,6 @@ namespace ExceedUDP
 									TmpMaxScore[count] = UCTWeight[j];
 									count ++;
 								}
-								else
-									TmpMaxScore[m_index] += UCTWeight[j];
 							}
 							// Bubble sort out the maxscore protocol type
 							for(int j = 0; j < 3; j ++)

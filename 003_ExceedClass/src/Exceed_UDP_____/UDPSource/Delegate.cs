@@ -1,7 +1,4 @@
 namespace ExceedUDP
 {
 	public delegate void ExceedErrorHandler  (ETEventArgs ETA);
-
-	public delegate void ActionDisplayHandler (string msg);
-	public delegate void OutputDataClassHandler(OutputDataClass data);
 }
