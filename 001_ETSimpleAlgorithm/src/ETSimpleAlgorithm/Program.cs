@@ -19,10 +19,10 @@ namespace ETReporterClient
         /// </summary>
         static void Main(string[] args)
         {
-            IPAddress ip;
+            IPAddress ServerIP, LocalIP;
             int ServerPort, LocalPort;
-            if (args.Length != 4 || !IPAddress.TryParse(args[0], out ip) || !int.TryParse(args[1], out ServerPort)
-                || !IPAddress.TryParse(args[2], out ip) || !int.TryParse(args[3], out LocalPort))
+            if (args.Length != 4 || !IPAddress.TryParse(args[0], out ServerIP) || !int.TryParse(args[1], out ServerPort)
+                || !IPAddress.TryParse(args[2], out LocalIP) || !int.TryParse(args[3], out LocalPort))
             {
                 Console.WriteLine("Usage: ETReporterClient ServerIP ServerPort LocalIP LocalPort");
                 return;
@@ -34,7 +34,7 @@ namespace ETReporterClient
 
             //原始套接字,接收本地IP上的所有TCP报文,需要root权限
             Socket raw = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.Tcp);
-            raw.Bind(new IPEndPoint(ip, 0));
+            raw.Bind(new IPEndPoint(LocalIP, 0));
             byte[] buffer = new byte[65536];
             while (true)
             {
