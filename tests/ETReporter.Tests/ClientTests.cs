@@ -104,43 +104,35 @@ namespace ETReporter.Tests
             listener.Stop();
         }
 
-        static double[] Weights(WeightEstimate we, string text)
+        static double[] Calculate(WeightEstimate we, string text, out byte fileType)
         {
             byte[] data = Encoding.ASCII.GetBytes(text);
             double[] w = new double[we.m_ProtocolCount];
-            byte fileType = 0;
+            fileType = 0;
             we.Calculate(ref data, false, ref w, ref fileType);
             return w;
-        }
-
-        static byte FileType(WeightEstimate we, string text)
-        {
-            byte[] data = Encoding.ASCII.GetBytes(text);
-            double[] w = new double[we.m_ProtocolCount];
-            byte fileType = 0;
-            we.Calculate(ref data, false, ref w, ref fileType);
-            return fileType;
         }
 
         [Fact]
         public void KeywordWeightsAddUpWithABonusForTheNextWord()
         {
             WeightEstimate we = new WeightEstimate();
+            byte fileType;
             // HTTP FTP SMTP POP3 Others: USER and PASS weigh 1.0 for FTP and POP3, QUIT 0.5 for FTP, SMTP and POP3
-            Assert.Equal(new double[] { 0, 2.5, 0.5, 2.5, 0 }, Weights(we, "pass x\r\nuser bob\r\nquit"));
+            Assert.Equal(new double[] { 0, 2.5, 0.5, 2.5, 0 }, Calculate(we, "pass x\r\nuser bob\r\nquit", out fileType));
             // USER then PASS adds 2.0 to POP3
-            Assert.Equal(new double[] { 0, 2.5, 0.5, 4.5, 0 }, Weights(we, "USER bob\r\nPASS x\r\nQUIT"));
+            Assert.Equal(new double[] { 0, 2.5, 0.5, 4.5, 0 }, Calculate(we, "USER bob\r\nPASS x\r\nQUIT", out fileType));
         }
 
         [Fact]
         public void FileTypeFollowsTheTransferCommand()
         {
             WeightEstimate we = new WeightEstimate();
-            Assert.Equal(1, FileType(we, "RETR notes.txt\r\n"));
-            Assert.Equal(3, FileType(we, "GET /a.zip HTTP/1.1"));
-            Assert.Equal(0, FileType(we, "GET / HTTP/1.1"));
-            Assert.Equal(255, FileType(we, "STOR notes"));
-            Assert.Equal(255, FileType(we, "see notes.txt\r\n"));
+            string[] texts = { "RETR notes.txt\r\n", "GET /a.zip HTTP/1.1", "GET / HTTP/1.1", "STOR notes", "see notes.txt\r\n" };
+            byte[] types = new byte[texts.Length];
+            for (int i = 0; i < texts.Length; i++)
+                Calculate(we, texts[i], out types[i]);
+            Assert.Equal(new byte[] { 1, 3, 0, 255, 255 }, types);
         }
 
         [Fact]
