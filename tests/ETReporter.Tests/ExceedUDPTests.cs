@@ -128,6 +128,41 @@ namespace ETReporter.Tests
         }
 
         [Fact]
+        public void SenderLogsInAgainWhenTheServerComesBackAfterTheTimeout()
+        {
+            int timeout = Consts.T_SERVERTIMEOUT;
+            Consts.T_SERVERTIMEOUT = 5000;
+            try
+            {
+                using (Link link = new Link())
+                {
+                    Sender sender = link.Connect(link.Port);
+                    sender.Retry += () => sender.ConnectToServer();
+                    link.Receiver.StopListen();
+                    Link.WaitFor(() => !sender.Connected, 5);
+                    Thread.Sleep(Consts.T_SERVERTIMEOUT + 1500);
+
+                    link.Receiver = new Receiver("127.0.0.1", link.Port);
+                    link.Receiver.OnErrorOccur += e => { };
+                    link.Receiver.OnOutputData += o => { lock (link.Reports) link.Reports.Add(o); };
+                    link.Receiver.StartListen();
+                    Link.WaitFor(() => sender.Connected, 5);
+                    sender.AddProtocol(new string[] { "HTTP", "Others" }, new long[] { 7, 8 });
+                    sender.AddFileType(new string[] { "Others" }, new long[] { 9 });
+                    sender.AddIPList(new string[0], new long[0], new byte[0]);
+                    sender.AddUncertain(new string[0], new ushort[0], new string[0][], new double[0][], new long[0]);
+                    sender.Send();
+                    Link.WaitFor(() => link.Reports.Count > 0, 5);
+                    Assert.Equal(new long[] { 7, 8 }, link.Reports[0].ProtocolBytes);
+                }
+            }
+            finally
+            {
+                Consts.T_SERVERTIMEOUT = timeout;
+            }
+        }
+
+        [Fact]
         public void FramesSurviveEncoding()
         {
             CommandEntry e = Util.GetCommandEntry(Util.GetBytes(new CommandEntry(7, new byte[] { 1, 2, 3 }, 2, false)), 0, 13);

@@ -224,6 +224,7 @@ namespace ExceedUDP
 			if(!bListenning) return;
 			if(m_Timeout < DateTime.Now)
 			{
+				m_Timeout = DateTime.Now.AddMilliseconds(Consts.T_SERVERTIMEOUT);
 				Disconnect(false);
 				if(Retry != null)
 					Retry();
