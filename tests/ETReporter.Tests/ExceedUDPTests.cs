@@ -23,6 +23,14 @@ namespace ETReporter.Tests
 
         public Link()
         {
+            Listen();
+        }
+
+        /// <summary>
+        /// Starts a new Receiver on Port.
+        /// </summary>
+        public void Listen()
+        {
             Receiver = new Receiver("127.0.0.1", Port);
             Receiver.OnErrorOccur += e => { lock (Errors) Errors.Add(e.message); };
             Receiver.OnOutputData += o => { lock (Reports) Reports.Add(o); };
@@ -142,10 +150,7 @@ namespace ETReporter.Tests
                     Link.WaitFor(() => !sender.Connected, 5);
                     Thread.Sleep(Consts.T_SERVERTIMEOUT + 1500);
 
-                    link.Receiver = new Receiver("127.0.0.1", link.Port);
-                    link.Receiver.OnErrorOccur += e => { };
-                    link.Receiver.OnOutputData += o => { lock (link.Reports) link.Reports.Add(o); };
-                    link.Receiver.StartListen();
+                    link.Listen();
                     Link.WaitFor(() => sender.Connected, 5);
                     sender.AddProtocol(new string[] { "HTTP", "Others" }, new long[] { 7, 8 });
                     sender.AddFileType(new string[] { "Others" }, new long[] { 9 });
