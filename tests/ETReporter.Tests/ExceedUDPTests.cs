@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using ExceedUDP;
@@ -165,6 +166,63 @@ namespace ETReporter.Tests
             {
                 Consts.T_SERVERTIMEOUT = timeout;
             }
+        }
+
+        [Fact]
+        public void ASingleFrameIsResentUntilItsAck()
+        {
+            using (UdpClient server = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                server.Client.ReceiveTimeout = 5000;
+                Sender sender = new Sender("127.0.0.1", ((IPEndPoint)server.Client.LocalEndPoint).Port, "127.0.0.1", Link.FreePort());
+                sender.StartListen();
+                Link.WaitFor(() => sender.Started, 5);
+                sender.ConnectToServer();
+                IPEndPoint client = null;
+                server.Receive(ref client);
+                server.Send(Util.GetBytes(new Command(Consts.CMD_ACCEPT, 0)), 8, client);
+                Link.WaitFor(() => sender.Connected, 5);
+                Func<long, DataClass> send = bytes =>
+                {
+                    sender.AddProtocol(new string[] { "Others" }, new long[] { bytes });
+                    sender.Send();
+                    CommandEntry frame;
+                    while ((frame = Util.GetCommandEntry(server.Receive(ref client), 0, 0)).flag != 0)
+                        ;
+                    return Util.GetDataClass(frame.DataPiece);
+                };
+
+                Assert.Equal(new long[] { 1 }, send(1).ProtocolBytes);
+                CommandEntry again = Util.GetCommandEntry(server.Receive(ref client), 0, 0);
+                Assert.Equal(new long[] { 1 }, Util.GetDataClass(again.DataPiece).ProtocolBytes);
+                server.Send(Util.GetBytes(new Command(Consts.CMD_SINGLEACK, 0)), 8, client);
+                Assert.Equal(new long[] { 2 }, send(2).ProtocolBytes);
+                sender.Stop();
+            }
+        }
+
+        [Fact]
+        public void StoppingBeforeAnythingWasSentReportsNoError()
+        {
+            Link link = new Link();
+            Sender sender = new Sender("127.0.0.1", link.Port, "127.0.0.1", Link.FreePort());
+            sender.OnErrorOccur += e => { lock (link.Errors) link.Errors.Add(e.message); };
+            sender.StartListen();
+            Link.WaitFor(() => sender.Started, 5);
+            sender.Stop();
+            link.Dispose();
+            Thread.Sleep(500);
+            Assert.Empty(link.Errors);
+        }
+
+        [Fact]
+        public void EventsNeedNoHandler()
+        {
+            Sender sender = new Sender("127.0.0.1", 1, "127.0.0.1", 1);
+            sender.ErrorOccur(new ETEventArgs("error"));
+            typeof(Sender).GetMethod("m_Client_Retry", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(sender, null);
+            new Receiver("127.0.0.1", 1).ErrorOccur(new ETEventArgs("error"));
+            Assert.Null(new ClientClass(sender).ServerIP);
         }
 
         [Fact]

@@ -28,7 +28,8 @@ namespace ExceedUDP
 		public event OutputDataClassHandler OnOutputData;
 		public void ErrorOccur(ETEventArgs ete)
 		{
-			OnErrorOccur(ete);
+			if(OnErrorOccur != null)
+				OnErrorOccur(ete);
 		}
 		private Hashtable SessionTable;
 		private System.Threading.Timer m_Timer;

@@ -37,12 +37,14 @@ namespace ExceedUDP
 		public event RetryHandler Retry;
 		public void ErrorOccur(ETEventArgs ete)
 		{
-			OnErrorOccur(ete);
+			if(OnErrorOccur != null)
+				OnErrorOccur(ete);
 		}
 
 		private void m_Client_Retry()
 		{
-			Retry();
+			if(Retry != null)
+				Retry();
 		}
 		public void StartListen()
 		{

@@ -89,7 +89,13 @@ namespace ExceedUDP
 				m_thread = null;
 				if(m_Socket != null)
 				{
-					m_Socket.Shutdown(SocketShutdown.Both);
+					try
+					{
+						m_Socket.Shutdown(SocketShutdown.Both);
+					}
+					catch(SocketException)
+					{
+					}
 					m_Socket.Close();
 				}
 			}
@@ -140,7 +146,7 @@ namespace ExceedUDP
 					catch (SocketException s)
 					{
 						ActionDisplay("Got a sex . :" + s.Message);
-						if(s.ErrorCode != 10054 && s.ErrorCode != 10004)
+						if(bListenning && s.ErrorCode != 10054 && s.ErrorCode != 10004)
 						{
 							ETEventArgs ets = new ETEventArgs(s.Message);
 							m_Receiver.ErrorOccur(ets);

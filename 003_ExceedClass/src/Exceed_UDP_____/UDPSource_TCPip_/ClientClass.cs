@@ -59,7 +59,8 @@ namespace ExceedUDP
 		{
 			bListenning = false;
 			bConnected = false;
-			ServerIPE = new IPEndPoint(IPAddress.Parse(ServerIP), ServerPort);
+			if(ServerIP != null)
+				ServerIPE = new IPEndPoint(IPAddress.Parse(ServerIP), ServerPort);
 			m_SendCache = new CmdList(this);
 			m_Timeout = DateTime.Now.AddMilliseconds(Consts.T_SERVERTIMEOUT);
 			m_Timer = new Timer(new TimerCallback(TimedMethod), null, 500, 500);
@@ -92,7 +93,13 @@ namespace ExceedUDP
 				Disconnect(true);
 				bListenning = false;
 				if(m_Socket == null) return;
-				m_Socket.Shutdown(SocketShutdown.Both);
+				try
+				{
+					m_Socket.Shutdown(SocketShutdown.Both);
+				}
+				catch(SocketException)
+				{
+				}
 				m_Socket.Close();
 				ActionDisplay("Listenning stopped.");
 			}
@@ -119,7 +126,9 @@ namespace ExceedUDP
 			if(Data.Length <= Consts.MAXDATALENGTH)
 			{
 				CommandEntry entry = new CommandEntry(0, cmd, 0, false);
-				SendCommand(entry);
+				m_SendCache.AddCommand(entry);
+				if(m_SendCache.Size() == 1)
+					SendCommand(entry);
 				return;
 			}
 
@@ -195,7 +204,7 @@ namespace ExceedUDP
 					catch(SocketException se)
 					{
 						ActionDisplay("Got a ex : " + se.Message);
-						if((se.ErrorCode!=10054)&&(se.ErrorCode!=10004))
+						if(bListenning && (se.ErrorCode!=10054)&&(se.ErrorCode!=10004))
 						{
 							ETEventArgs et = new ETEventArgs(se.Message);
 							m_Sender.ErrorOccur(et);
