@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -14,6 +15,7 @@ namespace ETReporter.Tests
     public class ClientTests
     {
         static readonly IPAddress Local = IPAddress.Parse("127.0.0.2");
+        static readonly Dictionary<int, TcpClient> Connections = new Dictionary<int, TcpClient>();
 
         /// <summary>
         /// An IPv4 TCP packet sent from 127.0.0.2:port to IP:remotePort.
@@ -45,6 +47,7 @@ namespace ETReporter.Tests
                 TcpClient c = new TcpClient(new IPEndPoint(Local, 0));
                 c.Connect((IPEndPoint)listener.LocalEndpoint);
                 ports[i] = ((IPEndPoint)c.Client.LocalEndPoint).Port;
+                Connections[ports[i]] = c;
             }
             return ports;
         }
@@ -72,18 +75,23 @@ namespace ETReporter.Tests
                 string[] smtp = { "HELO example\r\n", "MAIL FROM:<a@example.com>\r\n", "RCPT TO:<b@example.com>\r\n" };
                 foreach (string line in smtp)
                     analyzer.Analyze(Packet(ports[1], "127.0.0.4", 25, 24, line));
-                analyzer.Analyze(Packet(ports[2], "127.0.0.5", 25, 24, smtp[0]));
+                analyzer.Analyze(Packet(ports[2], "127.0.0.5", 25, 24, "HE"));
+                analyzer.Analyze(Packet(ports[2], "127.0.0.5", 25, 24, "LO"));
                 analyzer.Analyze(Packet(ports[0], "127.0.0.3", 80, 2, ""));
                 string get = "GET /index.htm HTTP/1.1\r\nHost: example\r\n\r\n";
                 analyzer.Analyze(Packet(ports[0], "127.0.0.3", 80, 24, get));
                 analyzer.Analyze(Packet(ports[0], "127.0.0.3", 80, 17, ""));
 
-                // SYN, GET and FIN; three SMTP commands; HELO alone stays uncertain and the server counts it as SMTP
-                long http = 3 * 40 + get.Length, mail = 3 * 40 + smtp.Sum(l => l.Length), helo = 40 + smtp[0].Length;
+                // SYN, GET and FIN; three SMTP commands; HELO alone, in two small packets, stays uncertain and the server counts it as SMTP
+                long http = 3 * 40 + get.Length, mail = 3 * 40 + smtp.Sum(l => l.Length), helo = 2 * 40 + 4;
                 OutputDataClass report = WaitForReport(link, new long[] { http, 0, mail + helo, 0, 0 });
                 // the closed session reports again on its next packet: every total goes on adding up
                 analyzer.Analyze(Packet(ports[0], "127.0.0.3", 80, 16, ""));
                 report = WaitForReport(link, new long[] { http + 40, 0, mail + helo, 0, 0 });
+                // a session whose connection left the system table is dropped
+                Connections[ports[2]].LingerState = new LingerOption(true, 0);
+                Connections[ports[2]].Close();
+                WaitForReport(link, new long[] { http + 40, 0, mail, 0, 0 });
                 Analyzer.p.Stop();
 
                 Assert.Equal("127.0.0.2", report.HostIP);
@@ -122,6 +130,25 @@ namespace ETReporter.Tests
             Assert.Equal(new double[] { 0, 2.5, 0.5, 2.5, 0 }, Calculate(we, "pass x\r\nuser bob\r\nquit", out fileType));
             // USER then PASS adds 2.0 to POP3
             Assert.Equal(new double[] { 0, 2.5, 0.5, 4.5, 0 }, Calculate(we, "USER bob\r\nPASS x\r\nQUIT", out fileType));
+        }
+
+        [Fact]
+        public void WithoutDataFilesEverythingIsOthers()
+        {
+            string folder = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            try
+            {
+                WeightEstimate we = new WeightEstimate();
+                byte fileType;
+                Assert.Equal(new double[] { 0 }, Calculate(we, "GET /index.htm HTTP/1.1", out fileType));
+                Assert.Equal(new[] { "Others" }, we.m_ProtocolType);
+                Assert.Equal(255, fileType);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = folder;
+            }
         }
 
         [Fact]

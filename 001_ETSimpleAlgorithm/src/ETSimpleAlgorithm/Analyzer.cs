@@ -148,89 +148,92 @@ namespace ETReporterClient
             double[] proWeight = new double[we.m_ProtocolCount];
             //获取当前数据包的权值向量
             ushort TotalLength = (ushort)(packet[2] * 256 + packet[3]);
-            //如果某个连接为空,则新建
-            if (s[index] == null)
+            lock (s)
             {
-                s[index] = new Session(we.m_ProtocolCount);
-                s[index].ip = tempip;
-                s[index].port = tempport;
-            }
-            
-            //计算这个协议的已经传了多少
-            s[index].pleft += TotalLength;
-            s[index].fleft += TotalLength;
-            if (s[index].protocol == 255 || s[index].filetype == 255)
-            {
-                if (TotalLength < 540)
+                //如果某个连接为空,则新建
+                if (s[index] == null)
                 {
-                    if (TotalLength <= 45)
-                    {
-                        int payload = Math.Min((int)TotalLength, packet.Length) - 40;
-                        if (payload < 0)
-                            payload = 0;
-                        if (s[index].fragment + payload > s[index].packet.Length)
-                            s[index].packet = new byte[s[index].packet.Length + 100];
-                        //将报文内容拷贝到连接的报文内存中
-                        Array.Copy(packet, 40, s[index].packet, 0, payload);
-                        s[index].fragment += (ushort)payload;
-                        we.Calculate(ref s[index].packet, false, ref proWeight, ref s[index].filetype);
-
-                    }
-                    else
-                        we.Calculate(ref packet, true, ref proWeight, ref s[index].filetype);
-                    //进行权值非连续化处理，累加协议的权值
-                    for (int i = 0; i < we.m_ProtocolCount; i++)
-                    {
-                        s[index].prtl[i] += proWeight[i];
-                    }
-
-                    //求出当前最大的权值
-                    byte id = Max(s[index].prtl);
-                    if (s[index].prtl[id] >= 5.0)
-                        s[index].protocol = id;
+                    s[index] = new Session(we.m_ProtocolCount);
+                    s[index].ip = tempip;
+                    s[index].port = tempport;
                 }
-                //否则文件传输
-                else
+            
+                //计算这个协议的已经传了多少
+                s[index].pleft += TotalLength;
+                s[index].fleft += TotalLength;
+                if (s[index].protocol == 255 || s[index].filetype == 255)
                 {
-                    //如果已经知道是文件了，那么分类权值的失败率可以降低
-                    if (s[index].isfile)
+                    if (TotalLength < 540)
                     {
+                        if (TotalLength <= 45)
+                        {
+                            int payload = Math.Min((int)TotalLength, packet.Length) - 40;
+                            if (payload < 0)
+                                payload = 0;
+                            if (s[index].fragment + payload > s[index].packet.Length)
+                                Array.Resize(ref s[index].packet, s[index].packet.Length + 100);
+                            //将报文内容拷贝到连接的报文内存中
+                            Array.Copy(packet, 40, s[index].packet, s[index].fragment, payload);
+                            s[index].fragment += (ushort)payload;
+                            we.Calculate(ref s[index].packet, false, ref proWeight, ref s[index].filetype);
+
+                        }
+                        else
+                            we.Calculate(ref packet, true, ref proWeight, ref s[index].filetype);
+                        //进行权值非连续化处理，累加协议的权值
+                        for (int i = 0; i < we.m_ProtocolCount; i++)
+                        {
+                            s[index].prtl[i] += proWeight[i];
+                        }
+
                         //求出当前最大的权值
                         byte id = Max(s[index].prtl);
-                        if (s[index].prtl[id] >= 2.5)
+                        if (s[index].prtl[id] >= 5.0)
                             s[index].protocol = id;
                     }
+                    //否则文件传输
+                    else
+                    {
+                        //如果已经知道是文件了，那么分类权值的失败率可以降低
+                        if (s[index].isfile)
+                        {
+                            //求出当前最大的权值
+                            byte id = Max(s[index].prtl);
+                            if (s[index].prtl[id] >= 2.5)
+                                s[index].protocol = id;
+                        }
 
-                    s[index].isfile = true;
+                        s[index].isfile = true;
+                    }
+
                 }
-
-            }
-            //分类数组传到报告数组
-            if (s[index].protocol != 255)
-            {
-                prtl[s[index].protocol] += s[index].pleft;
-                s[index].pleft = 0;
-            }
-            //传送文件类型
-            if (s[index].filetype != 255)
-            {
-                fltp[s[index].filetype] += s[index].fleft;
-                //生成文件信息后清除
-                s[index].fleft = 0;
-            }
-            //连续的三次握手
-            ushort offset = (ushort)(packet[33] & 0x3F);
-            if (offset == 2)
-            {
-                s[index].num++;//标志位加1 说明传输开始
-                s[index].syn = true;
-            }
-            else if (offset == 17 || offset == 20)
-                s[index].num--;//标志位减1 说明传输结束
+                //分类数组传到报告数组
+                if (s[index].protocol != 255)
+                {
+                    prtl[s[index].protocol] += s[index].pleft;
+                    s[index].pleft = 0;
+                }
+                //传送文件类型
+                if (s[index].filetype != 255)
+                {
+                    fltp[s[index].filetype] += s[index].fleft;
+                    //生成文件信息后清除
+                    s[index].fleft = 0;
+                }
+                //连续的三次握手
+                ushort offset = (ushort)(packet[33] & 0x3F);
+                if (offset == 2)
+                {
+                    s[index].num++;//标志位加1 说明传输开始
+                    s[index].syn = true;
+                }
+                else if (offset == 17 || offset == 20)
+                    s[index].num--;//标志位减1 说明传输结束
            
-            if (s[index].num == 0 && s[index].syn)
-            {
-                CheckSession(null);
+                if (s[index].num == 0 && s[index].syn)
+                {
+                    CheckSession(null);
+                }
             }
 
         }
@@ -287,136 +290,141 @@ namespace ETReporterClient
         /// <param name="st">当前状态,采用回调函数,恒定为空,没有用</param>
         private static void CheckSession(Object st)
         {
-            string strLocalIP = "";
-            ushort uiLocalPort=0;
-            //获取系统连接表
-            CMIB_TCPEXROW[] mbe = GetTcpExTable().table;
-            for (int i = 0; i < mbe.Length; i++)
+            lock (s)
             {
-                CMIB_TCPROW r = mbe[i];
-                strLocalIP = r.get_localip();
-                if (strLocalIP != "0.0.0.0" && strLocalIP != "127.0.0.1")
+                string strLocalIP = "";
+                ushort uiLocalPort=0;
+                //获取系统连接表
+                CMIB_TCPEXROW[] mbe = GetTcpExTable().table;
+                for (int i = 0; i < mbe.Length; i++)
                 {
-                    uiLocalPort = r.get_local_port();
-                    if (s[uiLocalPort] != null)
-                        s[uiLocalPort].check = true;
+                    CMIB_TCPROW r = mbe[i];
+                    strLocalIP = r.get_localip();
+                    if (strLocalIP != "0.0.0.0" && strLocalIP != "127.0.0.1")
+                    {
+                        uiLocalPort = r.get_local_port();
+                        if (s[uiLocalPort] != null)
+                            s[uiLocalPort].check = true;
 
-                }
-            }
-            //获取权值最大的3个的临时数组
-            string[] typef= new string[3];
-            double[] econdf = new double[3];
-            //需要报告的连接数量
-            int flg = 0;
-            for (int i = 0; i < 65536; i++)
-            {
-                if (s[i] != null)
-                {
-                    if (!s[i].check)
-                    {
-                        s[i] = null;
-                        continue;
                     }
-                    //如果这个数据流的协议还未确定
-                    if (s[i].protocol == 255)
+                }
+                //获取权值最大的3个的临时数组
+                string[] typef= new string[3];
+                double[] econdf = new double[3];
+                //需要报告的连接数量
+                int flg = 0;
+                for (int i = 0; i < 65536; i++)
+                {
+                    if (s[i] != null)
                     {
-                        //求出这个数据流最大的3个权值
-                        Sort(s[i].prtl, ref s[i].prtl, ref typef, ref econdf);
-                        //如果最大权值小于0.1,那么计入非自定义协议
-                        if (econdf[0] < 0.1)
+                        if (!s[i].check)
                         {
-                            prtl[prtl.Length - 1] += s[i].pleft;
-                            s[i].pleft = 0;
+                            s[i] = null;
+                            continue;
                         }
-                        //否则这个连接需要报告
+                        //如果这个数据流的协议还未确定
+                        if (s[i].protocol == 255)
+                        {
+                            //求出这个数据流最大的3个权值
+                            Sort(s[i].prtl, ref s[i].prtl, ref typef, ref econdf);
+                            //如果最大权值小于0.1,那么计入非自定义协议
+                            if (econdf[0] < 0.1)
+                            {
+                                prtl[prtl.Length - 1] += s[i].pleft;
+                                s[i].pleft = 0;
+                            }
+                            //否则这个连接需要报告
+                            else
+                                flg++;
+                        }
                         else
                             flg++;
-                    }
-                    else
-                        flg++;
-                    //设置文件类型
-                    if (s[i].filetype == 255)
-                    {
-                        fltp[fltp.Length - 1] += s[i].fleft;
-                        s[i].fleft = 0;
+                        //设置文件类型
+                        if (s[i].filetype == 255)
+                        {
+                            fltp[fltp.Length - 1] += s[i].fleft;
+                            s[i].fleft = 0;
+                        }
                     }
                 }
-            }
 
-            string[] tip = new string[flg];
-            ushort[] tport = new ushort[flg];
-            string[][] ktype = new string[flg][];
-            double[][] kconf = new double[flg][];
-            long[] dt = new long[flg];
-            //遍历，获取最大的3个权重
-            flg = 0;
-            for (int i = 0; i < 65536; i++)
-            {
-                if (s[i] != null && s[i].check==true)
+                string[] tip = new string[flg];
+                ushort[] tport = new ushort[flg];
+                string[][] ktype = new string[flg][];
+                double[][] kconf = new double[flg][];
+                long[] dt = new long[flg];
+                //遍历，获取最大的3个权重
+                flg = 0;
+                for (int i = 0; i < 65536; i++)
                 {
-                    if (s[i].protocol == 255)
+                    if (s[i] != null && s[i].check==true)
                     {
-                        Sort(s[i].prtl, ref s[i].prtl, ref typef, ref econdf);
-                        //最大权值不小于0.1
-                        if (econdf[0] >= 0.1)
+                        if (s[i].protocol == 255)
+                        {
+                            Sort(s[i].prtl, ref s[i].prtl, ref typef, ref econdf);
+                            //最大权值不小于0.1
+                            if (econdf[0] >= 0.1)
+                            {
+                                tip[flg] = s[i].ip;
+                                tport[flg] = s[i].port;
+                                ktype[flg] = (string[])typef.Clone();
+                                kconf[flg] = (double[])econdf.Clone();
+                                dt[flg] = s[i].pleft;
+                                flg++;
+                            }
+                        }
+                        //如果协议已经确定，那么将前三项赋值为空
+                        else
                         {
                             tip[flg] = s[i].ip;
                             tport[flg] = s[i].port;
-                            ktype[flg] = (string[])typef.Clone();
-                            kconf[flg] = (double[])econdf.Clone();
-                            dt[flg] = s[i].pleft;
+                            ktype[flg] = new string[3] { we.m_ProtocolType[s[i].protocol], "", "" };
+                            kconf[flg] = new double[3] { s[i].prtl[s[i].protocol], 0.0, 0.0 };
+                            dt[flg] = 0;
                             flg++;
                         }
                     }
-                    //如果协议已经确定，那么将前三项赋值为空
-                    else
-                    {
-                        tip[flg] = s[i].ip;
-                        tport[flg] = s[i].port;
-                        ktype[flg] = new string[3] { we.m_ProtocolType[s[i].protocol], "", "" };
-                        kconf[flg] = new double[3] { s[i].prtl[s[i].protocol], 0.0, 0.0 };
-                        dt[flg] = 0;
-                        flg++;
-                    }
                 }
-            }
 
-            p.AddUncertain(tip, tport, ktype, kconf, dt);
-            p.AddProtocol(we.m_ProtocolType,prtl);
-            p.AddFileType(we.m_FileType, fltp);
-            ArrayList t1 = new ArrayList();
-            ArrayList t2 = new ArrayList();
-            ArrayList t3 = new ArrayList();
-            ArrayList t4 = new ArrayList();
-            //循环遍历这个栈，如果标志位置位，那么加入新栈
-            for (int i = 0; i < 65536; i++)
-            {
-                if (s[i] != null)
+                p.AddUncertain(tip, tport, ktype, kconf, dt);
+                p.AddProtocol(we.m_ProtocolType,prtl);
+                p.AddFileType(we.m_FileType, fltp);
+                ArrayList t1 = new ArrayList();
+                ArrayList t2 = new ArrayList();
+                ArrayList t3 = new ArrayList();
+                ArrayList t4 = new ArrayList();
+                //循环遍历这个栈，如果标志位置位，那么加入新栈
+                for (int i = 0; i < 65536; i++)
                 {
-                    //这个局部栈数据被客户端接收了吗?没有被接收加入，抗丢包
-                    if (!s[i].old)
+                    if (s[i] != null)
                     {
-                        t1.Add(s[i].ip);
-                        t4.Add(s[i].port);
-                        t2.Add(s[i].dt.ToBinary());
-                        if (s[i].protocol == 255)
-                            t3.Add((byte)(prtl.Length - 1));
-                        else
-                            t3.Add(s[i].protocol);
-                        s[i].old = true;
+                        //下次检查时须重新在系统连接表中出现
+                        s[i].check = false;
+                        //这个局部栈数据被客户端接收了吗?没有被接收加入，抗丢包
+                        if (!s[i].old)
+                        {
+                            t1.Add(s[i].ip);
+                            t4.Add(s[i].port);
+                            t2.Add(s[i].dt.ToBinary());
+                            if (s[i].protocol == 255)
+                                t3.Add((byte)(prtl.Length - 1));
+                            else
+                                t3.Add(s[i].protocol);
+                            s[i].old = true;
+                        }
                     }
                 }
+                string[] ti = new string[t1.Count];
+                ushort[] ta = new ushort[t4.Count];
+                long[] td = new long[t2.Count];
+                byte[] tt = new byte[t3.Count];
+                t1.CopyTo(ti);
+                t4.CopyTo(ta);
+                t2.CopyTo(td);
+                t3.CopyTo(tt);
+                p.AddIPList(ti, td, tt);
+                p.Send();
             }
-            string[] ti = new string[t1.Count];
-            ushort[] ta = new ushort[t4.Count];
-            long[] td = new long[t2.Count];
-            byte[] tt = new byte[t3.Count];
-            t1.CopyTo(ti);
-            t4.CopyTo(ta);
-            t2.CopyTo(td);
-            t3.CopyTo(tt);
-            p.AddIPList(ti, td, tt);
-            p.Send();
 
         }
 
@@ -436,8 +444,8 @@ namespace ETReporterClient
         private static CMIB_TCPEXTABLE GetTcpExTable()
         {
             int bufferSize = 20 * 360 + 4;
-            //申请空间
-            IntPtr tmpTable = Marshal.AllocHGlobal(bufferSize);
+            //连接表由AllocateAndGetTcpExTableFromStack申请
+            IntPtr tmpTable = IntPtr.Zero;
             uint res = AllocateAndGetTcpExTableFromStack(ref tmpTable, true, GetProcessHeap(), 0, 2);
             if (res != 0)
                 return null;
@@ -448,7 +456,7 @@ namespace ETReporterClient
             {
                 Marshal.FreeHGlobal(tmpTable);
                 bufferSize = SizeofExtTable;
-                tmpTable = Marshal.AllocHGlobal(bufferSize);
+                tmpTable = IntPtr.Zero;
                 res = AllocateAndGetTcpExTableFromStack(ref tmpTable, true, GetProcessHeap(), 0, 2);
                 if (res != 0)
                     return null;

@@ -32,9 +32,12 @@ namespace ETReporterClient
             analyzer.Retry += new Analyzer.RetryHandler(analyzer_Retry);
             analyzer.Initialize(args[0], ServerPort, args[2], LocalPort);
 
-            //原始套接字,接收本地IP上的所有TCP报文,需要root权限
-            Socket raw = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.Tcp);
+            //原始套接字,接收本地IP上的所有TCP报文,需要root权限;Windows上须以IP协议打开并置为全部接收
+            bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+            Socket raw = new Socket(AddressFamily.InterNetwork, SocketType.Raw, windows ? ProtocolType.IP : ProtocolType.Tcp);
             raw.Bind(new IPEndPoint(LocalIP, 0));
+            if (windows)
+                raw.IOControl(IOControlCode.ReceiveAll, BitConverter.GetBytes(1), null);
             byte[] buffer = new byte[65536];
             while (true)
             {

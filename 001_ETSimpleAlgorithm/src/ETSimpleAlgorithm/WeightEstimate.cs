@@ -100,6 +100,8 @@ namespace ETReporterClient
             }
             catch (Exception ea)
             {
+                //只保留非自定义协议
+                m_ProtocolType = new string[1];
                 e = new ETEventArgs("配置初始化信息读取失败...");
                 if (ETEvent != null)
                     ETEvent(e);
@@ -415,7 +417,7 @@ namespace ETReporterClient
                 }
             }
             //最后判断假设猜中
-            if (fileT && isGet)
+            if (fileT && isGet && m_FileExt.ContainsKey("HTM"))
             {
                 fileType = (byte)m_FileExt["HTM"];
             }
