@@ -114,15 +114,15 @@ namespace ExceedUDP
 		/// <summary>
 		/// 发送数据的主体函数，功能：分包，组织数据包
 		/// </summary>
-		public void SendData(byte[] Data, int index, int offset)
+		public void SendData(byte[] Data, int index, int length)
 		{
 			if(Data ==null) return;
 			if(!bConnected) return;
 			if(!bListenning) return;
-			if(offset <=0) return;
+			if(length <=0) return;
 			ActionDisplay("Sending a message to server : " + ServerIP + ":" + ServerPort.ToString());
-			byte [] cmd = new byte[offset];
-			Array.Copy(Data,index,cmd,0,offset);
+			byte [] cmd = new byte[length];
+			Array.Copy(Data,index,cmd,0,length);
 			if(Data.Length <= Consts.MAXDATALENGTH)
 			{
 				CommandEntry entry = new CommandEntry(0, cmd, 0, false);
@@ -204,7 +204,7 @@ namespace ExceedUDP
 					catch(SocketException se)
 					{
 						ActionDisplay("Got a ex : " + se.Message);
-						if(bListenning && (se.ErrorCode!=10054)&&(se.ErrorCode!=10004))
+						if(bListenning && (se.ErrorCode!=(int)SocketError.ConnectionReset)&&(se.ErrorCode!=(int)SocketError.Interrupted))
 						{
 							ETEventArgs et = new ETEventArgs(se.Message);
 							m_Sender.ErrorOccur(et);

@@ -50,7 +50,7 @@ namespace ExceedUDP
 		private CommandList cmdList;
 		public string m_IP;
 		public int m_Port;
-		public DateTime m_Timer;
+		public DateTime m_Timeout;
 		private ClientList m_ClientList;
 		public ClientEntry(ServerClass sc,ClientList CL,string IP,int Port)
 		{
@@ -59,7 +59,7 @@ namespace ExceedUDP
 			cmdList = new CommandList();
 			m_IP = IP;
 			m_Port = Port;
-			m_Timer = DateTime.Now.AddMilliseconds(Consts.T_CLIENTTIMEOUT);
+			m_Timeout = DateTime.Now.AddMilliseconds(Consts.T_CLIENTTIMEOUT);
 		}
 
 		public void Ping()
@@ -74,7 +74,7 @@ namespace ExceedUDP
 
 		public void ProcessMessage(CommandEntry cmd)
 		{
-			m_Timer = DateTime.Now.AddMilliseconds(Consts.T_CLIENTTIMEOUT);
+			m_Timeout = DateTime.Now.AddMilliseconds(Consts.T_CLIENTTIMEOUT);
 			if(cmd.logout)
 			{
 				m_Server.ActionDisplay("Client:" + m_IP + m_Port.ToString() + " disconnected from us.");
@@ -208,7 +208,7 @@ namespace ExceedUDP
 			{
 				for(int i = 0;i < List.Count;i ++)
 				{
-					if(((ClientEntry)List[i]).m_Timer < DateTime.Now)
+					if(((ClientEntry)List[i]).m_Timeout < DateTime.Now)
 					{
 						DropList.Add(List[i]);
 					}

@@ -19,12 +19,12 @@ namespace ExceedUDP
 		public byte flag;
 		public bool logout;
 		public int size;
-		public CommandEntry(Int32 n,byte[] Data,byte f,bool loginfo)
+		public CommandEntry(Int32 n,byte[] Data,byte f,bool logout)
 		{
 			PieceNum = n;
 			DataPiece = Data;
 			flag = f;
-			logout = loginfo;
+			this.logout = logout;
 			if(Data == null)
 				size = 10;
 			else
@@ -126,7 +126,7 @@ namespace ExceedUDP
 				memStream.Read(a,0,a.Length);
 				return a;
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				return null;
 			}
@@ -144,13 +144,13 @@ namespace ExceedUDP
 				DataClass Result = (DataClass)formatter.Deserialize(memStream);
 				return Result;
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				return null;
 			}
 		}
 
-		public static Command GetCommand(Byte[] buf,int index,int offset)
+		public static Command GetCommand(Byte[] buf,int index,int length)
 		{
 			try
 			{
@@ -159,13 +159,13 @@ namespace ExceedUDP
 				Result.Number = BitConverter.ToInt32(buf,index+4);
 				return Result;
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				return null;
 			}
 		}
 
-		public static CommandEntry GetCommandEntry(Byte[] buf,int index,int offset)
+		public static CommandEntry GetCommandEntry(Byte[] buf,int index,int length)
 		{
 			try
 			{
@@ -188,7 +188,7 @@ namespace ExceedUDP
 				CommandEntry Result = new CommandEntry(PieceNum,DataPiece,flag,logout);
 				return Result;
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				return null;
 			}

@@ -63,14 +63,14 @@ namespace ExceedUDP
 
 		public void Process(Byte[] data,string HostIP)
 		{
-			DataClass UQ = Util.GetDataClass(data);
-			if(UQ == null)
+			DataClass report = Util.GetDataClass(data);
+			if(report == null)
 				return;
-			for(int i = 0; i < UQ.UCTrmtIPList.Length;i ++)
+			for(int i = 0; i < report.UCTrmtIPList.Length;i ++)
 			{
-				string Key = UQ.UCTrmtIPList[i] + ":" + UQ.UCTPortList[i].ToString();
-				string[] UCTProtocol = UQ.UCTProtocolList[i];
-				double[] UCTWeight = UQ.UCTWightList[i];
+				string Key = report.UCTrmtIPList[i] + ":" + report.UCTPortList[i].ToString();
+				string[] UCTProtocol = report.UCTProtocolList[i];
+				double[] UCTWeight = report.UCTWightList[i];
 				string PtclType;
 				lock(SessionTable.SyncRoot)
 				{
@@ -83,30 +83,28 @@ namespace ExceedUDP
 						}
 						else
 						{
-							double[] MaxScore = ((MaxScore)SessionTable[Key]).Score;
-							string[] ProtocolType = ((MaxScore)SessionTable[Key]).Protocol;
 							double[] TmpMaxScore = new double[6];
 							string[] TmpProtocolType = new string[6];
-							TmpMaxScore[0] = MaxScore[0];
-							TmpMaxScore[1] = MaxScore[1];
-							TmpMaxScore[2] = MaxScore[2];
-							TmpProtocolType[0] = ProtocolType[0];
-							TmpProtocolType[1] = ProtocolType[1];
-							TmpProtocolType[2] = ProtocolType[2];
+							TmpMaxScore[0] = m.Score[0];
+							TmpMaxScore[1] = m.Score[1];
+							TmpMaxScore[2] = m.Score[2];
+							TmpProtocolType[0] = m.Protocol[0];
+							TmpProtocolType[1] = m.Protocol[1];
+							TmpProtocolType[2] = m.Protocol[2];
 							int count = 3;
 							// Count the sum of all protocol bytecounted
 							for(int j = 0; j < 3; j ++)
 							{
-								int m_index = 0;
-								for(;m_index < count;m_index ++)
+								int index = 0;
+								for(;index < count;index ++)
 								{
-									if(UCTProtocol[j] == TmpProtocolType[m_index])
+									if(UCTProtocol[j] == TmpProtocolType[index])
 									{
-										TmpMaxScore[m_index] += UCTWeight[j];
+										TmpMaxScore[index] += UCTWeight[j];
 										break;
 									}
 								}
-								if(m_index == count)
+								if(index == count)
 								{
 									TmpProtocolType[count] = UCTProtocol[j];
 									TmpMaxScore[count] = UCTWeight[j];
@@ -130,12 +128,12 @@ namespace ExceedUDP
 								}
 							}
 							PtclType = TmpProtocolType[0];
-							((MaxScore)SessionTable[Key]).Protocol = TmpProtocolType;
-							((MaxScore)SessionTable[Key]).Score = TmpMaxScore;
+							m.Protocol = TmpProtocolType;
+							m.Score = TmpMaxScore;
 							if(TmpMaxScore[0] > Consts.SCORELIMITE * m_Server.m_ClientList.Size())
 							{
-								((MaxScore)SessionTable[Key]).ProtocolType = TmpProtocolType[0];
-								((MaxScore)SessionTable[Key]).Fixed = true;
+								m.ProtocolType = TmpProtocolType[0];
+								m.Fixed = true;
 							}
 						}
 					}
@@ -156,24 +154,24 @@ namespace ExceedUDP
 					}
 				}					
 				int k;
-				for(k = 0;k < UQ.ProtocolName.Length;k ++)
+				for(k = 0;k < report.ProtocolName.Length;k ++)
 				{
-					if(UQ.ProtocolName[k] == PtclType)
+					if(report.ProtocolName[k] == PtclType)
 						break;
 				}
-				if(k != UQ.ProtocolName.Length)
-					UQ.ProtocolBytes[k] += UQ.UCTProtocolBytes[i];
+				if(k != report.ProtocolName.Length)
+					report.ProtocolBytes[k] += report.UCTProtocolBytes[i];
 			}
 			// attend OutputEvents
 			OutputDataClass Output = new OutputDataClass();
-			Output.FileTypeBytes = UQ.FileTypeBytes;
-			Output.FileTypeName = UQ.FileTypeName;
-			Output.IPConnectTime = UQ.IPConnectTime;
-			Output.Value = UQ.Value;
-			Output.NewIPList = UQ.NewIPList;
-			Output.PortList = UQ.UCTPortList;
-			Output.ProtocolBytes = UQ.ProtocolBytes;
-			Output.ProtocolName = UQ.ProtocolName;
+			Output.FileTypeBytes = report.FileTypeBytes;
+			Output.FileTypeName = report.FileTypeName;
+			Output.IPConnectTime = report.IPConnectTime;
+			Output.Value = report.Value;
+			Output.NewIPList = report.NewIPList;
+			Output.PortList = report.UCTPortList;
+			Output.ProtocolBytes = report.ProtocolBytes;
+			Output.ProtocolName = report.ProtocolName;
 			Output.HostIP = HostIP;
 			if(OnOutputData != null)
 				OnOutputData(Output);
@@ -193,7 +191,7 @@ namespace ExceedUDP
 						aList.Add(str);
 				}
 				for(int i = 0;i < aList.Count;i ++)
-					SessionTable.Remove(aList[i] as String);
+					SessionTable.Remove(aList[i]);
 			}
 		}
 	}

@@ -146,7 +146,7 @@ namespace ExceedUDP
 					catch (SocketException s)
 					{
 						ActionDisplay("Got a sex . :" + s.Message);
-						if(bListenning && s.ErrorCode != 10054 && s.ErrorCode != 10004)
+						if(bListenning && s.ErrorCode != (int)SocketError.ConnectionReset && s.ErrorCode != (int)SocketError.Interrupted)
 						{
 							ETEventArgs ets = new ETEventArgs(s.Message);
 							m_Receiver.ErrorOccur(ets);
@@ -163,7 +163,7 @@ namespace ExceedUDP
 					}
 				}
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				m_Receiver.ErrorOccur(new ETEventArgs("Receiver got a error"));
 			}
@@ -184,10 +184,10 @@ namespace ExceedUDP
 					ActionDisplay("Got a null byte array from the cmd!");
 					return;
 				}
-				IPEndPoint ServerIP = new IPEndPoint(IPAddress.Parse(rmtIP),rmtPort);
+				IPEndPoint remote = new IPEndPoint(IPAddress.Parse(rmtIP),rmtPort);
 				ActionDisplay("trying to send the cmd.");
-				m_Socket.SendTo(data,ServerIP);
-				ActionDisplay("cmd sent just now to :" + ServerIP.ToString());
+				m_Socket.SendTo(data,remote);
+				ActionDisplay("cmd sent just now to :" + remote.ToString());
 			}
 			catch (Exception ex)
 			{
