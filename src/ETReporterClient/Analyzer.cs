@@ -37,7 +37,7 @@ namespace ETReporterClient
         /// <summary>
         /// ExceedUDP发送类
         /// </summary>
-        public static ExceedUDP.Sender p = null;
+        public static ExceedUDP.Sender sender = null;
         /// <summary>
         /// 计算权值类
         /// </summary>
@@ -76,30 +76,30 @@ namespace ETReporterClient
         /// <param name="LocalPort">本地端口</param>
         public void Initialize(string ServerIP, int ServerPort, string LocalIP, int LocalPort)
         {
-            p = new ExceedUDP.Sender(ServerIP, ServerPort, LocalIP, LocalPort);
-            p.OnErrorOccur += new ExceedErrorHandler(p_OnErrorOccur);
-            p.Retry += new ExceedUDP.Sender.RetryHandler(p_Retry);
-            p.StartListen();
-            while (!p.Started)
+            sender = new ExceedUDP.Sender(ServerIP, ServerPort, LocalIP, LocalPort);
+            sender.OnErrorOccur += new ExceedErrorHandler(sender_OnErrorOccur);
+            sender.Retry += new ExceedUDP.Sender.RetryHandler(sender_Retry);
+            sender.StartListen();
+            while (!sender.Started)
             {
                 System.Threading.Thread.CurrentThread.Join(1);
             }
  
-            p.ConnectToServer();
+            sender.ConnectToServer();
             tm = new System.Threading.Timer(new TimerCallback(CheckSession), null, 5 * 1000, 5 * 1000);
         }
 
         /// <summary>
         /// 发送事件处理函数
         /// </summary>
-        public void p_Retry()
+        public void sender_Retry()
         {
             Retry();
         }        
         /// <summary>
         /// 错误事件处理函数
         /// </summary>
-        private void p_OnErrorOccur(ExceedUDP.ETEventArgs ETA)
+        private void sender_OnErrorOccur(ExceedUDP.ETEventArgs ETA)
         {
         }
 
@@ -121,7 +121,7 @@ namespace ETReporterClient
                 return;
             if (packet.Length < 40)
                 return;
-            if (packet[9] != 6)//IP数据包不是TCP数据报
+            if (packet[9] != (byte)ProtocolType.Tcp)//IP数据包不是TCP数据报
                 return;
             ushort index = 0;
             string tempip="";
@@ -221,13 +221,13 @@ namespace ETReporterClient
                     s[index].fleft = 0;
                 }
                 //连续的三次握手
-                ushort offset = (ushort)(packet[33] & 0x3F);
-                if (offset == 2)
+                ushort flags = (ushort)(packet[33] & 0x3F);
+                if (flags == 2)
                 {
                     s[index].num++;//标志位加1 说明传输开始
                     s[index].syn = true;
                 }
-                else if (offset == 17 || offset == 20)
+                else if (flags == 17 || flags == 20)
                     s[index].num--;//标志位减1 说明传输结束
            
                 if (s[index].num == 0 && s[index].syn)
@@ -295,10 +295,10 @@ namespace ETReporterClient
                 string strLocalIP = "";
                 ushort uiLocalPort=0;
                 //获取系统连接表
-                CMIB_TCPEXROW[] mbe = GetTcpExTable().table;
-                for (int i = 0; i < mbe.Length; i++)
+                CMIB_TCPEXROW[] rows = GetTcpExTable().table;
+                for (int i = 0; i < rows.Length; i++)
                 {
-                    CMIB_TCPROW r = mbe[i];
+                    CMIB_TCPROW r = rows[i];
                     strLocalIP = r.get_localip();
                     if (strLocalIP != "0.0.0.0" && strLocalIP != "127.0.0.1")
                     {
@@ -309,10 +309,10 @@ namespace ETReporterClient
                     }
                 }
                 //获取权值最大的3个的临时数组
-                string[] typef= new string[3];
-                double[] econdf = new double[3];
+                string[] topProtocols= new string[3];
+                double[] topWeights = new double[3];
                 //需要报告的连接数量
-                int flg = 0;
+                int count = 0;
                 for (int i = 0; i < 65536; i++)
                 {
                     if (s[i] != null)
@@ -326,19 +326,19 @@ namespace ETReporterClient
                         if (s[i].protocol == 255)
                         {
                             //求出这个数据流最大的3个权值
-                            Sort(s[i].prtl, ref s[i].prtl, ref typef, ref econdf);
+                            Sort(s[i].prtl, ref s[i].prtl, ref topProtocols, ref topWeights);
                             //如果最大权值小于0.1,那么计入非自定义协议
-                            if (econdf[0] < 0.1)
+                            if (topWeights[0] < 0.1)
                             {
                                 prtl[prtl.Length - 1] += s[i].pleft;
                                 s[i].pleft = 0;
                             }
                             //否则这个连接需要报告
                             else
-                                flg++;
+                                count++;
                         }
                         else
-                            flg++;
+                            count++;
                         //设置文件类型
                         if (s[i].filetype == 255)
                         {
@@ -348,51 +348,51 @@ namespace ETReporterClient
                     }
                 }
 
-                string[] tip = new string[flg];
-                ushort[] tport = new ushort[flg];
-                string[][] ktype = new string[flg][];
-                double[][] kconf = new double[flg][];
-                long[] dt = new long[flg];
+                string[] ips = new string[count];
+                ushort[] ports = new ushort[count];
+                string[][] protocols = new string[count][];
+                double[][] weights = new double[count][];
+                long[] bytes = new long[count];
                 //遍历，获取最大的3个权重
-                flg = 0;
+                count = 0;
                 for (int i = 0; i < 65536; i++)
                 {
                     if (s[i] != null && s[i].check==true)
                     {
                         if (s[i].protocol == 255)
                         {
-                            Sort(s[i].prtl, ref s[i].prtl, ref typef, ref econdf);
+                            Sort(s[i].prtl, ref s[i].prtl, ref topProtocols, ref topWeights);
                             //最大权值不小于0.1
-                            if (econdf[0] >= 0.1)
+                            if (topWeights[0] >= 0.1)
                             {
-                                tip[flg] = s[i].ip;
-                                tport[flg] = s[i].port;
-                                ktype[flg] = (string[])typef.Clone();
-                                kconf[flg] = (double[])econdf.Clone();
-                                dt[flg] = s[i].pleft;
-                                flg++;
+                                ips[count] = s[i].ip;
+                                ports[count] = s[i].port;
+                                protocols[count] = (string[])topProtocols.Clone();
+                                weights[count] = (double[])topWeights.Clone();
+                                bytes[count] = s[i].pleft;
+                                count++;
                             }
                         }
                         //如果协议已经确定，那么将前三项赋值为空
                         else
                         {
-                            tip[flg] = s[i].ip;
-                            tport[flg] = s[i].port;
-                            ktype[flg] = new string[3] { we.m_ProtocolType[s[i].protocol], "", "" };
-                            kconf[flg] = new double[3] { s[i].prtl[s[i].protocol], 0.0, 0.0 };
-                            dt[flg] = 0;
-                            flg++;
+                            ips[count] = s[i].ip;
+                            ports[count] = s[i].port;
+                            protocols[count] = new string[3] { we.m_ProtocolType[s[i].protocol], "", "" };
+                            weights[count] = new double[3] { s[i].prtl[s[i].protocol], 0.0, 0.0 };
+                            bytes[count] = 0;
+                            count++;
                         }
                     }
                 }
 
-                p.AddUncertain(tip, tport, ktype, kconf, dt);
-                p.AddProtocol(we.m_ProtocolType,prtl);
-                p.AddFileType(we.m_FileType, fltp);
-                ArrayList t1 = new ArrayList();
-                ArrayList t2 = new ArrayList();
-                ArrayList t3 = new ArrayList();
-                ArrayList t4 = new ArrayList();
+                sender.AddUncertain(ips, ports, protocols, weights, bytes);
+                sender.AddProtocol(we.m_ProtocolType,prtl);
+                sender.AddFileType(we.m_FileType, fltp);
+                ArrayList ipList = new ArrayList();
+                ArrayList timeList = new ArrayList();
+                ArrayList protocolList = new ArrayList();
+                ArrayList portList = new ArrayList();
                 //循环遍历这个栈，如果标志位置位，那么加入新栈
                 for (int i = 0; i < 65536; i++)
                 {
@@ -403,27 +403,27 @@ namespace ETReporterClient
                         //这个局部栈数据被客户端接收了吗?没有被接收加入，抗丢包
                         if (!s[i].old)
                         {
-                            t1.Add(s[i].ip);
-                            t4.Add(s[i].port);
-                            t2.Add(s[i].dt.ToBinary());
+                            ipList.Add(s[i].ip);
+                            portList.Add(s[i].port);
+                            timeList.Add(s[i].dt.ToBinary());
                             if (s[i].protocol == 255)
-                                t3.Add((byte)(prtl.Length - 1));
+                                protocolList.Add((byte)(prtl.Length - 1));
                             else
-                                t3.Add(s[i].protocol);
+                                protocolList.Add(s[i].protocol);
                             s[i].old = true;
                         }
                     }
                 }
-                string[] ti = new string[t1.Count];
-                ushort[] ta = new ushort[t4.Count];
-                long[] td = new long[t2.Count];
-                byte[] tt = new byte[t3.Count];
-                t1.CopyTo(ti);
-                t4.CopyTo(ta);
-                t2.CopyTo(td);
-                t3.CopyTo(tt);
-                p.AddIPList(ti, td, tt);
-                p.Send();
+                string[] newIPs = new string[ipList.Count];
+                ushort[] newPorts = new ushort[portList.Count];
+                long[] connectTimes = new long[timeList.Count];
+                byte[] newProtocols = new byte[protocolList.Count];
+                ipList.CopyTo(newIPs);
+                portList.CopyTo(newPorts);
+                timeList.CopyTo(connectTimes);
+                protocolList.CopyTo(newProtocols);
+                sender.AddIPList(newIPs, connectTimes, newProtocols);
+                sender.Send();
             }
 
         }
@@ -446,7 +446,7 @@ namespace ETReporterClient
             int bufferSize = 20 * 360 + 4;
             //连接表由AllocateAndGetTcpExTableFromStack申请
             IntPtr tmpTable = IntPtr.Zero;
-            uint res = AllocateAndGetTcpExTableFromStack(ref tmpTable, true, GetProcessHeap(), 0, 2);
+            uint res = AllocateAndGetTcpExTableFromStack(ref tmpTable, true, GetProcessHeap(), 0, (uint)AddressFamily.InterNetwork);
             if (res != 0)
                 return null;
 
@@ -457,7 +457,7 @@ namespace ETReporterClient
                 Marshal.FreeHGlobal(tmpTable);
                 bufferSize = SizeofExtTable;
                 tmpTable = IntPtr.Zero;
-                res = AllocateAndGetTcpExTableFromStack(ref tmpTable, true, GetProcessHeap(), 0, 2);
+                res = AllocateAndGetTcpExTableFromStack(ref tmpTable, true, GetProcessHeap(), 0, (uint)AddressFamily.InterNetwork);
                 if (res != 0)
                     return null;
             }

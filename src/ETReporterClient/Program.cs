@@ -62,7 +62,7 @@ namespace ETReporterClient
         /// </summary>
         private static void analyzer_Retry()
         {
-            Analyzer.p.ConnectToServer();
+            Analyzer.sender.ConnectToServer();
         }
     }
 }

@@ -98,7 +98,7 @@ namespace ETReporterClient
                 
                 
             }
-            catch (Exception ea)
+            catch (Exception)
             {
                 //只保留非自定义协议
                 m_ProtocolType = new string[1];
@@ -160,7 +160,7 @@ namespace ETReporterClient
                     }
                     fr.Close();
                 }
-                catch (Exception ea)
+                catch (Exception)
                 {
                     e = new ETEventArgs("配置初始化信息读取失败...");
                     if (ETEvent != null)
@@ -229,10 +229,10 @@ namespace ETReporterClient
             public string KeyWord;
             public int ProtocolType;
 
-            public NextKey(object key, object type)
+            public NextKey(string key, int type)
             {
-                this.KeyWord = (string)key;
-                this.ProtocolType = (int)type;
+                this.KeyWord = key;
+                this.ProtocolType = type;
             }
         }
         /// <summary>
@@ -312,7 +312,7 @@ namespace ETReporterClient
                         }
                     }
                 }
-                else if ((str[j] > (byte)' ' && str[j] < (byte)'0') || str[j] == ':' || str[j] == '@')
+                else if ((str[j] > ' ' && str[j] < '0') || str[j] == ':' || str[j] == '@')
                 {
                     tmpstr[count] = str[j];
                     count++;
@@ -320,7 +320,7 @@ namespace ETReporterClient
                     if (fileT && str[j] == '.')
                     {
                         //之前已经传入了文件格式,且.后只有三个字母
-                        if (strlen > (int)(j + 4))
+                        if (strlen > j + 4)
                         {
                             if (str[j + 4] >= '@' && str[j + 4] <= 'Z')
                                 continue;
@@ -403,7 +403,7 @@ namespace ETReporterClient
                         }
                     }
                     //如果遇到前趋关键字,那么设置一个标志,下一个报文权值加2
-                    if (preword != -1 && ((NextKey)t).KeyWord.CompareTo(strtmp) == 0)
+                    if (preword != -1 && t.KeyWord.CompareTo(strtmp) == 0)
                     {
                         proWeight[preword] += 2.0;
                         preword = -1;

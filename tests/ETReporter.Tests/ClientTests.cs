@@ -68,9 +68,9 @@ namespace ETReporter.Tests
             {
                 Analyzer analyzer = new Analyzer();
                 analyzer.ETEvent += e => link.Errors.Add(e.message);
-                analyzer.Retry += () => Analyzer.p.ConnectToServer();
+                analyzer.Retry += () => Analyzer.sender.ConnectToServer();
                 analyzer.Initialize("127.0.0.1", link.Port, "127.0.0.2", Link.FreePort());
-                Link.WaitFor(() => Analyzer.p.Connected, 5);
+                Link.WaitFor(() => Analyzer.sender.Connected, 5);
 
                 string[] smtp = { "HELO example\r\n", "MAIL FROM:<a@example.com>\r\n", "RCPT TO:<b@example.com>\r\n" };
                 foreach (string line in smtp)
@@ -92,7 +92,7 @@ namespace ETReporter.Tests
                 Connections[ports[2]].LingerState = new LingerOption(true, 0);
                 Connections[ports[2]].Close();
                 WaitForReport(link, new long[] { http + 40, 0, mail, 0, 0 });
-                Analyzer.p.Stop();
+                Analyzer.sender.Stop();
 
                 Assert.Equal("127.0.0.2", report.HostIP);
                 Assert.Equal(new[] { "HTTP", "FTP", "SMTP", "POP3", "Others" }, report.ProtocolName);
