@@ -16,21 +16,21 @@ namespace ETReporterServer
             //store all keys in arrays
             string[] nodes = new string[IPState.Count];
             IPState.Keys.CopyTo(nodes, 0);
-            string [] temps = new string[LinkList.Count];
-            LinkList.Keys.CopyTo(temps, 0);
+            string [] links = new string[LinkList.Count];
+            LinkList.Keys.CopyTo(links, 0);
             
             //look for edges that contain sourceip and also where destination ip has a timestamp 
             //greater than source ip
-            if (temps.Length == 0)
+            if (links.Length == 0)
                 return null;
 
-            Edge[] edges = new Edge[temps.Length];
+            Edge[] edges = new Edge[links.Length];
                     
             int counter = 0;
-            string[] tokens = new string[2];
-            foreach (string temp in temps)
+            string[] tokens;
+            foreach (string link in links)
             {
-                tokens = temp.Split('-');
+                tokens = link.Split('-');
                 edges[counter].From = tokens[0];
                 edges[counter].To = tokens[1];
                 counter++;
@@ -59,16 +59,16 @@ namespace ETReporterServer
             if (finaledge.Length == 0)
                 return null;
             
-            Hashtable counts = new Hashtable();
+            Hashtable hasParent = new Hashtable();
             for (int i = 0; i < edgecounter; i++)
-                counts[finaledge[i].To] = null; 
+                hasParent[finaledge[i].To] = null; 
             
             //go through each node and see if it has any parents 
             //if it has no parents then it is a root node so create an attackmap for that starting node.
             
             for (int i = 0; i < nodes.Length; i++)
             {
-                if (!counts.Contains(nodes[i]))
+                if (!hasParent.Contains(nodes[i]))
                 {    
                     string[] NodeList = new string[nodes.Length]; 
                     Edge[] EdgeList = new Edge[finaledge.Length];
